@@ -73,6 +73,7 @@ namespace NetworkServerComunication
         { 
             writer.WriteLine(DateTime.Now +" - Listen()");
             writer.Flush();
+            _CanListen = true;
             MainThread = new Thread(new ThreadStart(MainOperation));
             MainThread.IsBackground = true;
             MainThread.Start();
@@ -85,11 +86,16 @@ namespace NetworkServerComunication
         {
             writer.WriteLine(DateTime.Now +" - Stop()");
             writer.Flush();
+            // the main thread leaves its loop and closes the listener
+            _CanListen = false;
+            if (MainThread != null)
+                MainThread.Join();
             // CLOSE ALL SOCKETS
-            foreach (Socket s in States.Values)
+            foreach (Socket s in new ArrayList(States.Values))
             {
                 try
                 {
+                    s.Shutdown(SocketShutdown.Both);
                     s.Close();
                 }
                 catch (Exception ex)

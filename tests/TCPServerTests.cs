@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace NetworkServerComunication.Tests
+{
+    /// <summary>
+    /// Tests of TCPServer on loopback. One class, so xunit runs them one at a time
+    /// (the client table is static); each test's server is stopped by Dispose().
+    /// </summary>
+    public class TCPServerTests : IDisposable
+    {
+        private const int Timeout = 5000;
+
+        private readonly TCPServer server = new TCPServer();
+        private readonly BlockingCollection<EndPoint> connected = new BlockingCollection<EndPoint>();
+        private readonly BlockingCollection<IPEndPoint> disconnected = new BlockingCollection<IPEndPoint>();
+        private readonly BlockingCollection<Tuple<byte[], TCPServer.StateObject>> received = new BlockingCollection<Tuple<byte[], TCPServer.StateObject>>();
+        private readonly BlockingCollection<int> sent = new BlockingCollection<int>();
+        private readonly BlockingCollection<Exception> errors = new BlockingCollection<Exception>();
+
+        public TCPServerTests()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            server.Port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            server.ListenAddress = "127.0.0.1";
+            server.OnConnect += (sender, client) => connected.Add(client);
+            server.OnDisconnect += (sender, client) => disconnected.Add(client);
+            server.OnDataReceived += (sender, data, state) => received.Add(Tuple.Create(data, state));
+            server.OnDataSent += (sender, count) => sent.Add(count);
+            server.OnError += (sender, ex) => errors.Add(ex);
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+        }
+
+        private static T Next<T>(BlockingCollection<T> events)
+        {
+            T item;
+            Assert.True(events.TryTake(out item, Timeout), "no event within the timeout");
+            return item;
+        }
+
+        /// <summary>Connects to the server, trying again while its thread starts listening.</summary>
+        private TcpClient Connect(string address = "127.0.0.1")
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (true)
+            {
+                TcpClient client = new TcpClient(AddressFamily.InterNetwork);
+                try
+                {
+                    client.Connect(IPAddress.Parse(address), server.Port);
+                    client.ReceiveTimeout = Timeout;
+                    return client;
+                }
+                catch (SocketException) when (watch.ElapsedMilliseconds < Timeout)
+                {
+                    client.Dispose();
+                    Thread.Sleep(20);
+                }
+            }
+        }
+
+        private static byte[] Frame(byte[] data)
+        {
+            return BitConverter.GetBytes((uint)data.Length).Concat(data).ToArray();
+        }
+
+        private static byte[] ReadMessage(TcpClient client)
+        {
+            byte[] size = new byte[4];
+            client.GetStream().ReadExactly(size);
+            byte[] data = new byte[BitConverter.ToUInt32(size, 0)];
+            client.GetStream().ReadExactly(data);
+            return data;
+        }
+
+        /// <summary>Connects a client and sends a message, so that the server holds it in its table.</summary>
+        private TcpClient ConnectAndGreet(out TCPServer.StateObject state)
+        {
+            TcpClient client = Connect();
+            client.GetStream().Write(Frame(Encoding.UTF8.GetBytes("hello")));
+            state = Next(received).Item2;
+            return client;
+        }
+
+        [Fact]
+        public void ClientConnectsAndLongMessageIsReceivedWhole()
+        {
+            server.Listen();
+            using TcpClient client = Connect();
+            Assert.Equal(client.Client.LocalEndPoint, Next(connected));
+
+            byte[] message = Enumerable.Range(0, 250).Select(i => (byte)i).ToArray();
+            client.GetStream().Write(Frame(message));
+
+            Tuple<byte[], TCPServer.StateObject> got = Next(received);
+            Assert.Equal(message, got.Item1);
+            Assert.Equal(client.Client.LocalEndPoint, got.Item2.EndPoint);
+        }
+
+        [Fact]
+        public void SendReachesTheClientThatSpoke()
+        {
+            server.OnDataReceived += (sender, data, state) => server.Send(state, "reply");
+            server.Listen();
+            TCPServer.StateObject state;
+            using TcpClient client = ConnectAndGreet(out state);
+
+            Assert.Equal("reply", Encoding.UTF8.GetString(ReadMessage(client)));
+            Assert.Equal(9, Next(sent));
+        }
+
+        [Fact]
+        public void BroadcastReachesEveryClient()
+        {
+            server.Listen();
+            TCPServer.StateObject state;
+            using TcpClient first = ConnectAndGreet(out state);
+            using TcpClient second = ConnectAndGreet(out state);
+
+            server.Broadcast((byte[])null);
+            server.Broadcast("to all");
+            server.Broadcast(new byte[] { 1, 2, 3 });
+
+            foreach (TcpClient client in new[] { first, second })
+            {
+                Assert.Equal("to all", Encoding.UTF8.GetString(ReadMessage(client)));
+                Assert.Equal(new byte[] { 1, 2, 3 }, ReadMessage(client));
+            }
+        }
+
+        [Fact]
+        public void ClosedClientRaisesOnDisconnectAndLeavesTheTable()
+        {
+            server.Listen();
+            TCPServer.StateObject state;
+            TcpClient client = ConnectAndGreet(out state);
+            EndPoint endPoint = client.Client.LocalEndPoint;
+            client.Close();
+
+            Assert.Equal(endPoint, Next(disconnected));
+            // Send looks the client's socket up in the table: it is gone
+            Assert.ThrowsAny<Exception>(() => server.Send(state, "gone"));
+        }
+
+        [Fact]
+        public void StopDisconnectsClientsAndFreesThePort()
+        {
+            server.Listen();
+            TCPServer.StateObject state;
+            TcpClient[] clients = Enumerable.Range(0, 5).Select(i => ConnectAndGreet(out state)).ToArray();
+
+            server.Stop();
+
+            foreach (TcpClient client in clients)
+            {
+                Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                Next(disconnected);
+                client.Dispose();
+            }
+            Assert.Throws<SocketException>(() => new TcpClient(AddressFamily.InterNetwork).Connect(IPAddress.Loopback, server.Port));
+
+            server.Listen();
+            using TcpClient again = ConnectAndGreet(out state);
+        }
+
+        [Fact]
+        public void ListenOnATakenPortRaisesOnError()
+        {
+            TcpListener other = new TcpListener(IPAddress.Loopback, server.Port);
+            other.Start();
+            try
+            {
+                server.Listen();
+                Assert.IsType<SocketException>(Next(errors));
+            }
+            finally
+            {
+                other.Stop();
+            }
+        }
+    }
+}
