@@ -287,49 +287,54 @@ namespace NetworkServerComunication
  
             if (numBytesRead > 0)
             {
-                writer.WriteLine(DateTime.Now+" - ReadCallback() - TransferSize: "+state.TransferSize);
-                writer.Flush(); 
+                // a read may hold the end of one message, whole messages and the start of the next
+                int offset = 0;
 
-                if (state.TransferSize == 0)
+                while (offset < numBytesRead)
                 {
-                    state.ms = new MemoryStream();
-
-                    //part of the data is the number of bytes in the first 4 bytes of the buffer
-                    byte[] dataBytes = new byte[4];
-                    Array.Copy(state.Buffer, 0, dataBytes, 0, 4);
-
-                    //get the number of bytes needed for the transmission
-                    state.TransferSize = BitConverter.ToUInt32(dataBytes, 0);
-
-                    byte[] bufferOnlyData = new byte[state.Buffer.Length - 4];
-                    Array.Copy(state.Buffer, 4, bufferOnlyData, 0, state.Buffer.Length - 4);
-                    state.Buffer = bufferOnlyData;
-                    numBytesRead = Math.Max(0, numBytesRead - 4);
-
-                    writer.WriteLine(DateTime.Now +" - ReadCallback() - TransferSize: " + state.TransferSize);
-                    writer.WriteLine(DateTime.Now+" - ReadCallback() - StateBufferLen: "+state.Buffer.Length+"  StateBuffer: "+ state.Buffer);
+                    writer.WriteLine(DateTime.Now+" - ReadCallback() - TransferSize: "+state.TransferSize);
                     writer.Flush(); 
 
-                }
+                    if (state.TransferSize == 0)
+                    {
+                        //part of the data is the number of bytes in the first 4 bytes of the message,
+                        //kept in the MemoryStream until all 4 have been read
+                        int sizeBytes = (int)Math.Min(4 - state.ms.Length, numBytesRead - offset);
+                        state.ms.Write(state.Buffer, offset, sizeBytes);
+                        offset += sizeBytes;
 
-                if (numBytesRead > state.Buffer.Length) 
-                    state.ms.Write(state.Buffer, 0, state.Buffer.Length);
-                else
-                    state.ms.Write(state.Buffer, 0, numBytesRead);
+                        if (state.ms.Length < 4)
+                            break;
 
-                writer.WriteLine(DateTime.Now +" - ReadCallback() - MemoryStream: " + state.ms.Length);
-                writer.Flush(); 
+                        //get the number of bytes needed for the transmission
+                        state.TransferSize = BitConverter.ToUInt32(state.ms.ToArray(), 0);
+                        state.ms = new MemoryStream();
 
-                if (state.ms.Length >= state.TransferSize)
-                {
-                    if (this.OnDataReceived != null)
-                        this.OnDataReceived(this, state.ms.ToArray(), state);
+                        writer.WriteLine(DateTime.Now +" - ReadCallback() - TransferSize: " + state.TransferSize);
+                        writer.WriteLine(DateTime.Now+" - ReadCallback() - StateBufferLen: "+state.Buffer.Length+"  StateBuffer: "+ state.Buffer);
+                        writer.Flush(); 
 
-                    state.ms.Close();
-                    state.TransferSize = 0;
+                    }
 
-                    writer.WriteLine(DateTime.Now +" - ReadCallback() - Send Event OnDataReceived. ");
+                    int dataBytes = (int)Math.Min(state.TransferSize - state.ms.Length, numBytesRead - offset);
+                    state.ms.Write(state.Buffer, offset, dataBytes);
+                    offset += dataBytes;
+
+                    writer.WriteLine(DateTime.Now +" - ReadCallback() - MemoryStream: " + state.ms.Length);
                     writer.Flush(); 
+
+                    if (state.ms.Length >= state.TransferSize)
+                    {
+                        if (this.OnDataReceived != null)
+                            this.OnDataReceived(this, state.ms.ToArray(), state);
+
+                        state.ms.Close();
+                        state.ms = new MemoryStream();
+                        state.TransferSize = 0;
+
+                        writer.WriteLine(DateTime.Now +" - ReadCallback() - Send Event OnDataReceived. ");
+                        writer.Flush(); 
+                    }
                 }
 
                 state.Buffer = new Byte[1024];

@@ -178,6 +178,30 @@ namespace NetworkServerComunication.Tests
         }
 
         [Fact]
+        public void MessagesAreReceivedOneByOneWhereverTheReadsCutThem()
+        {
+            server.Listen();
+            using TcpClient client = Connect();
+            client.NoDelay = true;
+
+            // one write: ten 10-byte messages, an empty one and one of 250 bytes,
+            // so the first 100-byte read ends inside the eighth message's length
+            byte[][] messages = Enumerable.Range(0, 10).Select(i => Encoding.UTF8.GetBytes("message " + i + "!"))
+                .Append(new byte[0]).Append(Enumerable.Repeat((byte)7, 250).ToArray()).ToArray();
+            client.GetStream().Write(messages.SelectMany(Frame).ToArray());
+            foreach (byte[] message in messages)
+                Assert.Equal(message, Next(received).Item1);
+
+            // a length written in two parts, with a pause between them
+            byte[] split = Frame(Encoding.UTF8.GetBytes("split"));
+            client.GetStream().Write(split, 0, 2);
+            Thread.Sleep(200);
+            client.GetStream().Write(split, 2, split.Length - 2);
+            Assert.Equal("split", Encoding.UTF8.GetString(Next(received).Item1));
+            Assert.Empty(received);
+        }
+
+        [Fact]
         public void ListenOnATakenPortRaisesOnError()
         {
             TcpListener other = new TcpListener(IPAddress.Loopback, server.Port);
