@@ -114,7 +114,6 @@ namespace NetworkServerComunication
         /// </summary>
         private void MainOperation()
         {
-            IPEndPoint LocalEP = new IPEndPoint(IPAddress.Any, _Port);
             Socket l = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             writer.WriteLine(DateTime.Now +" - MainOperation()");
@@ -122,6 +121,7 @@ namespace NetworkServerComunication
 
             try
             {
+                IPEndPoint LocalEP = new IPEndPoint(_ListenAddress == "" ? IPAddress.Any : IPAddress.Parse(_ListenAddress), _Port);
                 l.Bind(LocalEP);
                 l.Listen(1);
 

@@ -202,6 +202,20 @@ namespace NetworkServerComunication.Tests
         }
 
         [Fact]
+        public void ListenAddressChoosesTheAddress()
+        {
+            server.ListenAddress = "127.0.0.2";
+            server.Listen();
+            using TcpClient client = Connect("127.0.0.2");
+            Assert.Throws<SocketException>(() => new TcpClient(AddressFamily.InterNetwork).Connect(IPAddress.Loopback, server.Port));
+            server.Stop();
+
+            server.ListenAddress = "nonsense";
+            server.Listen();
+            Assert.IsType<FormatException>(Next(errors));
+        }
+
+        [Fact]
         public void ListenOnATakenPortRaisesOnError()
         {
             TcpListener other = new TcpListener(IPAddress.Loopback, server.Port);
