@@ -26,9 +26,10 @@ namespace NetworkServerComunication
 
         /// <summary>
         /// Hashtable that keeps all the StateObjects and Sockets useful to manage 
-        /// the requests to various TCP sockets
+        /// the requests to various TCP sockets (synchronized: the callbacks write it 
+        /// from several threads; enumerations lock its SyncRoot)
         /// </summary>
-        private static Hashtable States = new Hashtable();
+        private static Hashtable States = Hashtable.Synchronized(new Hashtable());
  
         
         /// <summary>
@@ -88,10 +89,13 @@ namespace NetworkServerComunication
             writer.Flush();
             // the main thread leaves its loop and closes the listener
             _CanListen = false;
-            if (MainThread != null)
+            if (MainThread != null && MainThread != Thread.CurrentThread)
                 MainThread.Join();
             // CLOSE ALL SOCKETS
-            foreach (Socket s in new ArrayList(States.Values))
+            ArrayList sockets;
+            lock (States.SyncRoot)
+                sockets = new ArrayList(States.Values);
+            foreach (Socket s in sockets)
             {
                 try
                 {
@@ -102,7 +106,7 @@ namespace NetworkServerComunication
                 {
                     if (OnError != null)
                         OnError(this, ex);
-                    return;
+                    continue;
                 }
             }
             States.Clear();
@@ -151,6 +155,7 @@ namespace NetworkServerComunication
             }
             catch (Exception ex)
             {
+                l.Close();
                 if (OnError != null)
                     OnError(this, ex);
             }
@@ -219,6 +224,7 @@ namespace NetworkServerComunication
                 {
                     States.Remove(state);
                 }
+                s.Close();
 
                 if (OnDisconnect != null)
                     OnDisconnect(this, state.EndPoint); 
@@ -253,6 +259,7 @@ namespace NetworkServerComunication
                 {
                     States.Remove(state);
                 }
+                s.Close();
 
                 if (OnDisconnect != null)
                     OnDisconnect(this, state.EndPoint);
@@ -367,6 +374,7 @@ namespace NetworkServerComunication
                 {
                     States.Remove(state);
                 }
+                s.Close();
 
                 if (OnDisconnect != null)
                     OnDisconnect(this, state.EndPoint);
@@ -427,15 +435,18 @@ namespace NetworkServerComunication
             Array.Copy(Data, 0, bytesToSend, 4, Data.Length);
             Array.Copy(transferSize, 0, bytesToSend, 0, 4);
 
-            foreach (Socket s in States.Values)
+            lock (States.SyncRoot)
             {
-                s.BeginSend(
-                        bytesToSend,
-                        0,
-                        bytesToSend.Length,
-                        SocketFlags.None,
-                        new AsyncCallback(SendCallback),
-                        s);
+                foreach (Socket s in States.Values)
+                {
+                    s.BeginSend(
+                            bytesToSend,
+                            0,
+                            bytesToSend.Length,
+                            SocketFlags.None,
+                            new AsyncCallback(SendCallback),
+                            s);
+                }
             }
         }
 
@@ -451,15 +462,18 @@ namespace NetworkServerComunication
             Array.Copy(bytesToSend, 0, bytesToSendWithDataLength, 4, bytesToSend.Length);
             Array.Copy(transferSize, 0, bytesToSendWithDataLength, 0, 4);
 
-            foreach (Socket s in States.Values)
+            lock (States.SyncRoot)
             {
-                s.BeginSend(
-                        bytesToSendWithDataLength,
-                        0,
-                        bytesToSendWithDataLength.Length,
-                        SocketFlags.None,
-                        new AsyncCallback(SendCallback),
-                        s);
+                foreach (Socket s in States.Values)
+                {
+                    s.BeginSend(
+                            bytesToSendWithDataLength,
+                            0,
+                            bytesToSendWithDataLength.Length,
+                            SocketFlags.None,
+                            new AsyncCallback(SendCallback),
+                            s);
+                }
             }
         }
 

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace NetworkServerComunication.Tests
@@ -139,6 +140,14 @@ namespace NetworkServerComunication.Tests
                 Assert.Equal("to all", Encoding.UTF8.GetString(ReadMessage(client)));
                 Assert.Equal(new byte[] { 1, 2, 3 }, ReadMessage(client));
             }
+
+            // clients that go while Broadcast walks the table
+            TcpClient[] others = Enumerable.Range(0, 10).Select(i => ConnectAndGreet(out state)).ToArray();
+            Task.Run(() => { foreach (TcpClient other in others) other.Dispose(); });
+            Stopwatch watch = Stopwatch.StartNew();
+            while (disconnected.Count < others.Length && watch.ElapsedMilliseconds < Timeout)
+                server.Broadcast("busy");
+            Assert.Equal(others.Length, disconnected.Count);
         }
 
         [Fact]
@@ -148,9 +157,12 @@ namespace NetworkServerComunication.Tests
             TCPServer.StateObject state;
             TcpClient client = ConnectAndGreet(out state);
             EndPoint endPoint = client.Client.LocalEndPoint;
-            client.Close();
+            client.Client.Shutdown(SocketShutdown.Send);
 
             Assert.Equal(endPoint, Next(disconnected));
+            // the server has closed its side of the connection
+            Assert.Equal(0, client.Client.Receive(new byte[1]));
+            client.Close();
             // Send looks the client's socket up in the table: it is gone
             Assert.ThrowsAny<Exception>(() => server.Send(state, "gone"));
         }
@@ -219,10 +231,14 @@ namespace NetworkServerComunication.Tests
         {
             TcpListener other = new TcpListener(IPAddress.Loopback, server.Port);
             other.Start();
+            ManualResetEvent stopped = new ManualResetEvent(false);
+            // a handler may stop the server from OnError
+            server.OnError += (sender, ex) => { server.Stop(); stopped.Set(); };
             try
             {
                 server.Listen();
                 Assert.IsType<SocketException>(Next(errors));
+                Assert.True(stopped.WaitOne(Timeout), "Stop() in OnError did not return");
             }
             finally
             {
