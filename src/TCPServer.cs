@@ -106,7 +106,6 @@ namespace NetworkServerComunication
                 {
                     if (OnError != null)
                         OnError(this, ex);
-                    continue;
                 }
             }
             States.Clear();
